@@ -56,7 +56,7 @@ namespace VSPropertyGenerator {
             int start = 0;
             if (fieldname[0] == '_') {
                 start = 1;
-            } else if (fieldname.Length > 3 && fieldname[1] == '_') {
+            } else if (fieldname.Length > 2 && fieldname[1] == '_') {
                 start = 2;
                 for (int i = 2; i < fieldname.Length; i++) {
                     if (Char.IsUpper(fieldname[i])) {
